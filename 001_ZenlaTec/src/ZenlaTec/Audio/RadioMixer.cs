@@ -163,6 +163,13 @@ public sealed class RadioMixer : ISampleProvider
     {
         lock (_sync) { _receivers.Clear(); _playingCues.Clear(); _powerCue = null; }
     }
+    /// <summary>
+    /// Skips audio queued while output stalled: each receiver keeps only its newest 640 samples.
+    /// </summary>
+    public void AdvanceToLatest()
+    {
+        lock (_sync) foreach (var receiver in _receivers.Values) receiver.Trim(640);
+    }
     public int Read(Span<float> buffer)
     {
         int count = buffer.Length;
@@ -295,5 +302,6 @@ public sealed class RadioMixer : ISampleProvider
         /// An empty queue yields silence.
         /// </summary>
         public float Next() => _samples.TryDequeue(out var value) ? value : 0;
+        public void Trim(int keep) { while (_samples.Count > keep) _samples.Dequeue(); }
     }
 }

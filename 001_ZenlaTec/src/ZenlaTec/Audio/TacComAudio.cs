@@ -15,6 +15,60 @@ internal sealed class TacComProcessor
     private readonly Filter _dc;
     private readonly Leveler _output;
     private float _phase, _envelope, _pink; private uint _random;
+    public TacComProcessor(string profile)
+    {
+        _profile = profile;
+        List<Func<float, float>> primary = [], parallel = [];
+        // Each profile models another set: its own band, drive, room and carrier artefacts.
+        switch (profile)
+        {
+            case "tac-gms":
+                AddFilters(primary, 300, 3400);
+                primary.Add(new Saturation(-100, -2, 18, 1600, 2200, 3600).Process);
+                AddFilters(parallel, 700, 2400);
+                (_mix, _gain, _parallelGain) = (0.75f, 1.2f, 0.8f);
+                break;
+            case "tac-ha":
+                AddFilters(primary, 450, 2800);
+                primary.Add(new Saturation(-98, -4, 30, 1400, 1800, 3000).Process);
+                primary.Add(new Amplitude().Process);
+                AddFilters(parallel, 900);
+                (_mix, _gain, _parallelGain) = (0.85f, 1.4f, 0.5f);
+                break;
+            case "tac-ipsn":
+                AddFilters(primary, 250, 3800);
+                primary.Add(new Room(120, -14).Process);
+                AddFilters(parallel, 400, 3000);
+                parallel.Add(new Saturation(-104, 0, 10, 1800, 2600, 3800).Process);
+                (_mix, _gain, _parallelGain) = (0.6f, 1.1f, 1);
+                break;
+            case "tac-ssc":
+                AddFilters(primary, 350, 3200);
+                primary.Add(new Modulation(60, 0.2f, -3).Process);
+                primary.Add(new Saturation(-102, -1, 22, 1500, 2000, 3400).Process);
+                AddFilters(parallel, 600, 2600);
+                parallel.Add(new Room(80, -18).Process);
+                (_mix, _gain, _parallelGain) = (0.7f, 1.3f, 0.7f);
+                break;
+            default:
+                AddFilters(primary, 500, 2600);
+                primary.Add(new Modulation(140, 0.3f, 0).Process);
+                primary.Add(new Amplitude().Process);
+                primary.Add(new Room(200, -10).Process);
+                AddFilters(parallel, 800, 2200);
+                (_mix, _gain, _parallelGain) = (0.8f, 1.5f, 0.6f);
+                break;
+        }
+        _primary = [.. primary];
+        _parallel = [.. parallel];
+        _random = 0x2545F491;
+        // One second of hiss from the seeded generator, looped by Process.
+        _noise = new float[16000];
+        for (int i = 0; i < _noise.Length; i++) _noise[i] = Pink();
+        _pink = 0;
+        _dc = new(30, true);
+        _output = new();
+    }
     /// <summary>
     /// Expects 16 kHz samples, since every phase step and filter coefficient divides by 16000;
     /// returns 0 for NaN or infinite output.

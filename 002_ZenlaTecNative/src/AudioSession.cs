@@ -545,7 +545,7 @@ public sealed class AudioSession : IAsyncDisposable
         }
     }
 
-    private async Task RestartDevicesAsync()
+    internal async Task RestartDevicesAsync()
     {
         // Serialises restarts so that two reconfigurations cannot interleave device creation and
         // teardown.
@@ -689,7 +689,8 @@ public sealed class AudioSession : IAsyncDisposable
         _client.StateChanged -= UpdateNets;
         try
         {
-            await Task.WhenAll(_health, _input, _send, _receive);
+            // The health and send loops end cancelled by design; a real fault still comes out.
+            try { await Task.WhenAll(_health, _input, _send, _receive); } catch (OperationCanceledException) { }
             await _client.DisposeAsync();
             _mixer.Clear();
             if (playOff && _output is not null && _healthy)

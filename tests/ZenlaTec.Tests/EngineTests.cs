@@ -11,7 +11,7 @@ namespace ZenlaTec.Tests;
 /// <summary>The engine as the desktop app runs it: a process driven through stdin and stdout.</summary>
 public sealed class EngineTests
 {
-    static readonly string Root = Directory.GetParent(AppContext.BaseDirectory)!.FullName is var at && Up(at) is { } root ? root : throw new DirectoryNotFoundException();
+    static readonly string Root = Up(AppContext.BaseDirectory) ?? throw new DirectoryNotFoundException();
     static string? Up(string? dir) => dir == null || File.Exists(Path.Combine(dir, "ZenlaTec.slnx")) ? dir : Up(Path.GetDirectoryName(dir));
 
     sealed class Engine

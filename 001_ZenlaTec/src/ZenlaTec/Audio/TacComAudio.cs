@@ -65,7 +65,6 @@ internal sealed class TacComProcessor
         // One second of hiss from the seeded generator, looped by Process.
         _noise = new float[16000];
         for (int i = 0; i < _noise.Length; i++) _noise[i] = Pink();
-        _pink = 0;
         _dc = new(30, true);
         _output = new();
     }

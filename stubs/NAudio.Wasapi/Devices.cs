@@ -3,7 +3,6 @@
 // ZENLATEC_SPEAKER (else nowhere), and "stand-in-microphone" records the WAV file named by
 // ZENLATEC_MICROPHONE, looped, as 48 kHz stereo float in 20 ms blocks (else silence).
 using System.Diagnostics;
-using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi;
 

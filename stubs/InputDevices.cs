@@ -1,6 +1,7 @@
 // Stand-in for the DirectInput controller host, which no served package provides. Tokens in the
 // file named by ZENLATEC_INPUT: "{guid}:b5" holds button 5 of that controller, "{guid}:h0=9000"
-// turns its hat 0 to 90 degrees; a controller named there is plugged in.
+// turns its hat 0 to 90 degrees; a controller named there is plugged in, and "{guid}" alone plugs it
+// in with nothing held.
 namespace ZenlaTec.Native;
 
 internal static class InputDevices

@@ -1,8 +1,8 @@
 /* Stand-in for the keyboard and joystick calls of Windows' user32.dll and winmm.dll, on machines
    without them. The engine's build compiles this file into Linux libraries named user32.dll and
    winmm.dll; the engine finds them through LD_LIBRARY_PATH. At each call it reads the tokens of the
-   file named by ZENLATEC_INPUT: a number is a held virtual key, and "j0b3" is joystick 0 with
-   button 3 held, which makes joystick 0 plugged in. */
+   file named by ZENLATEC_INPUT: a number is a held virtual key, "j0" plugs joystick 0 in with no
+   button down, and "j0b3" holds its button 3, which also plugs it in. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -36,13 +36,13 @@ uint32_t joyGetPosEx(uint32_t id, joy_info *info)
     FILE *file = open_input();
     char token[128];
     unsigned joystick, button;
-    int plugged = 0;
+    int plugged = 0, parts;
     if (!file) return 167; /* JOYERR_UNPLUGGED */
     info->buttons = 0;
     while (fscanf(file, "%127s", token) == 1)
-        if (sscanf(token, "j%ub%u", &joystick, &button) == 2 && joystick == id) {
+        if ((parts = sscanf(token, "j%ub%u", &joystick, &button)) >= 1 && joystick == id) {
             plugged = 1;
-            if (button >= 1 && button <= 32) info->buttons |= 1u << (button - 1);
+            if (parts == 2 && button >= 1 && button <= 32) info->buttons |= 1u << (button - 1);
         }
     fclose(file);
     return plugged ? 0 : 167;

@@ -43,8 +43,22 @@ public sealed class EngineTests
         public async Task<JsonElement> Send(string line)
         {
             var id = Guid.NewGuid();
-            await _process.StandardInput.WriteLineAsync(line.Replace("{", $"{{\"requestId\":\"{id}\",", StringComparison.Ordinal).Replace(",}", "}"));
+            await _process.StandardInput.WriteLineAsync(line.Insert(1, $"\"requestId\":\"{id}\","));
             return await Next(reply => reply.TryGetProperty("requestId", out var of) && of.ToString() == id.ToString());
+        }
+
+        public async Task<JsonElement> Ok(string line)
+        {
+            var reply = await Send(line);
+            Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+            return reply.GetProperty("result");
+        }
+
+        public async Task<string?> Refused(string line)
+        {
+            var reply = await Send(line);
+            Assert.False(reply.GetProperty("ok").GetBoolean());
+            return reply.GetProperty("error").GetString();
         }
 
         public async Task<int> CloseAsync()
@@ -88,5 +102,95 @@ public sealed class EngineTests
         var played = new float[reader.SampleCount * reader.WaveFormat.Channels];
         reader.ToSampleProvider().Read(played);
         Assert.True(played.Max(MathF.Abs) > 0.1f);
+    }
+
+    [Fact]
+    public async Task EachSessionCommandAnswersAndShowsInState()
+    {
+        using var server = new StandInVoiceServer(VoiceClientTests.Config, 0);
+        var engine = new Engine();
+        string ops = VoiceClientTests.Ops.ToString(), intercom = "a1000000-0000-0000-0000-000000000002", keyed = VoiceClientTests.Keyed.ToString();
+        var bob = VoiceClientTests.Config.Participants[1];
+        Task<JsonElement> State() => engine.Ok("{\"kind\":\"state\"}");
+        await engine.Ok($"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"alice-ticket\"}}");
+
+        Assert.Equal(["input", "output"], (await engine.Ok("{\"kind\":\"devices\"}")).EnumerateArray().Select(d => d.GetProperty("direction").GetString()).Order());
+        await engine.Ok("{\"kind\":\"configure\",\"settings\":{\"inputVolumePercent\":40}}");
+        Assert.Equal(40, (await State()).GetProperty("settings").GetProperty("inputVolumePercent").GetInt32());
+
+        await engine.Ok($"{{\"kind\":\"select\",\"netId\":\"{intercom}\"}}");
+        Assert.Equal("Not authorized for this channel.", await engine.Refused($"{{\"kind\":\"select\",\"netId\":\"{keyed}\"}}"));
+        await engine.Ok("{\"kind\":\"mute\",\"enabled\":true}");
+        await engine.Ok("{\"kind\":\"deafen\",\"enabled\":true}");
+        var state = await State();
+        Assert.Equal((intercom, true, true), (state.GetProperty("transmitNet").GetString(), state.GetProperty("muted").GetBoolean(), state.GetProperty("deafened").GetBoolean()));
+
+        // Revocation pauses talking once; input-capture resumes it, so the next revocation is an edge again.
+        var revoke = $"{{\"kind\":\"revoke\",\"netIds\":[\"{ops}\"]}}";
+        Assert.True((await engine.Ok(revoke)).GetBoolean());
+        Assert.False((await engine.Ok(revoke)).GetBoolean());
+        await engine.Ok("{\"kind\":\"input-capture\",\"enabled\":false}");
+        Assert.True((await engine.Ok(revoke)).GetBoolean());
+
+        await engine.Ok($"{{\"kind\":\"frequency-key\",\"frequencyKey\":{{\"netId\":\"{keyed}\",\"key\":\"ember-7\"}}}}");
+        state = await State();
+        Assert.Equal(keyed, state.GetProperty("frequencyKeyNetId").GetString());
+        Assert.Contains(keyed, state.GetProperty("nets").EnumerateArray().Select(n => n.GetProperty("id").GetString()));
+        Assert.Equal("Wrong frequency key.", await engine.Refused($"{{\"kind\":\"frequency-key\",\"frequencyKey\":{{\"netId\":\"{keyed}\",\"key\":\"ember-8\"}}}}"));
+
+        var roster = await engine.Ok($"{{\"kind\":\"roster\",\"netId\":\"{ops}\",\"query\":\"car\",\"page\":0}}");
+        Assert.Equal("Carol", Assert.Single(roster.GetProperty("peers").EnumerateArray()).GetProperty("name").GetString());
+        Assert.True((await engine.Ok("{\"kind\":\"probe\"}")).GetInt64() >= 0 && (await engine.Ok("{\"kind\":\"probe-media\"}")).GetInt64() >= 0);
+        await engine.Ok("{\"kind\":\"renew\",\"ticket\":\"alice-ticket\"}");
+        Assert.Equal("The ticket was refused.", await engine.Refused("{\"kind\":\"renew\",\"ticket\":\"bob-ticket\"}"));
+
+        await engine.Ok($"{{\"kind\":\"net-audio\",\"netId\":\"{ops}\",\"audio\":{{\"gain\":0.5,\"pan\":-1,\"enabled\":true,\"radioEffect\":false}}}}");
+        Assert.Equal(-1, (await State()).GetProperty("netAudio").GetProperty(ops).GetProperty("pan").GetSingle());
+        // A preset replaces every net's audio.
+        await engine.Ok($"{{\"kind\":\"preset\",\"preset\":{{\"processing\":{{\"profile\":\"tac-ha\"}},\"nets\":{{\"{intercom}\":{{\"gain\":1,\"pan\":1,\"enabled\":true,\"radioEffect\":true}}}}}}}}");
+        await engine.Ok($"{{\"kind\":\"mute-speaker\",\"orgId\":\"{bob.OrgId}\",\"profileId\":\"{bob.ProfileId}\",\"enabled\":true}}");
+        state = await State();
+        Assert.Equal("tac-ha", state.GetProperty("settings").GetProperty("processing").GetProperty("profile").GetString());
+        Assert.Equal([intercom], state.GetProperty("netAudio").EnumerateObject().Select(net => net.Name));
+        Assert.Equal(bob.ProfileId.ToString(), Assert.Single(state.GetProperty("mutedSpeakers").EnumerateArray()).GetProperty("profileId").GetString());
+
+        await engine.Ok($"{{\"kind\":\"select-participant\",\"netId\":\"{ops}\",\"ticket\":\"bob-ticket\"}}");
+        state = await State();
+        Assert.Equal((ops, JsonValueKind.Null), (state.GetProperty("transmitNet").GetString(), state.GetProperty("frequencyKeyNetId").ValueKind));
+        Assert.Equal(bob.Grants.Select(g => g.NetId.ToString()), state.GetProperty("nets").EnumerateArray().Select(n => n.GetProperty("id").GetString()));
+
+        await engine.Ok("{\"kind\":\"disconnect\"}");
+        Assert.Equal("Connect first.", await engine.Refused("{\"kind\":\"state\"}"));
+        Assert.Equal(0, await engine.CloseAsync());
+    }
+
+    [Fact]
+    public async Task LocalCheckPlaysARecordedClipOnlyWhileDisconnected()
+    {
+        using var server = new StandInVoiceServer(VoiceClientTests.Config, 0);
+        string folder = Directory.CreateTempSubdirectory().FullName, tone = Path.Combine(folder, "tone.wav"), speaker = Path.Combine(folder, "speaker.wav");
+        WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(48000, 1) { Frequency = 440, Gain = 0.4 }.Take(TimeSpan.FromSeconds(1)));
+        var engine = new Engine(("ZENLATEC_MICROPHONE", tone), ("ZENLATEC_SPEAKER", speaker));
+        const string play = "{\"kind\":\"local-check\",\"action\":\"play\",\"dry\":true}";
+
+        Assert.Equal("No local clip is loaded.", await engine.Refused(play));
+        Assert.True((await engine.Ok("{\"kind\":\"local-check\",\"action\":\"record\"}")).GetSingle() > 0);
+        Assert.InRange((await engine.Ok(play)).GetInt32(), 3500, 4000);
+        await Task.Delay(1000);
+        // The speaker stand-in flushes as it plays, so its file can be read while it still writes.
+        using (var reader = new WaveFileReader(new FileStream(speaker, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        {
+            var played = new float[reader.SampleCount * reader.WaveFormat.Channels];
+            reader.ToSampleProvider().Read(played);
+            Assert.True(played.Max(MathF.Abs) > 0.1f);
+        }
+        await engine.Ok("{\"kind\":\"local-check\",\"action\":\"clear\"}");
+        Assert.Equal("No local clip is loaded.", await engine.Refused(play));
+
+        await engine.Ok($"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"alice-ticket\"}}");
+        await engine.Refused("{\"kind\":\"local-check\",\"action\":\"sample\"}");
+        await engine.Ok("{\"kind\":\"power-off\"}");
+        Assert.Equal("Connect first.", await engine.Refused("{\"kind\":\"state\"}"));
+        Assert.Equal(0, await engine.CloseAsync());
     }
 }

@@ -8,19 +8,18 @@ public delegate void CaptureDataAvailableHandler(ReadOnlySpan<byte> data, AudioC
 
 public sealed class WasapiPlayerBuilder
 {
-    private MMDevice? _device;
-    public WasapiPlayerBuilder WithDevice(MMDevice device) { _device = device; return this; }
+    public WasapiPlayerBuilder WithDevice(MMDevice device) => this;
     public WasapiPlayerBuilder WithSharedMode() => this;
     public WasapiPlayerBuilder WithEventSync() => this;
     public WasapiPlayerBuilder WithLatency(int milliseconds) => this;
-    public WasapiPlayer Build() => new(_device ?? new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Console));
+    public WasapiPlayer Build() => new();
 }
 
 /// <summary>
 /// Pulls its provider in real time, every 10 ms, into the speaker file; a provider that runs dry
 /// ends playback, as the device does.
 /// </summary>
-public sealed class WasapiPlayer(MMDevice device) : IWavePlayer
+public sealed class WasapiPlayer : IWavePlayer
 {
     private IWaveProvider? _source;
     private DeviceClock? _clock;

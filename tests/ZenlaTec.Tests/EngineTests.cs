@@ -14,6 +14,25 @@ public sealed class EngineTests
     static readonly string Root = Up(AppContext.BaseDirectory) ?? throw new DirectoryNotFoundException();
     static string? Up(string? dir) => dir == null || File.Exists(Path.Combine(dir, "ZenlaTec.slnx")) ? dir : Up(Path.GetDirectoryName(dir));
 
+    static string Connect(StandInVoiceServer server, string ticket) => $"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"{ticket}\"}}";
+
+    /// <summary>A second of 440 Hz for the microphone stand-in, and where the speaker stand-in is to write.</summary>
+    static (string Tone, string Speaker) Wavs()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName, tone = Path.Combine(folder, "tone.wav");
+        WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(16000, 1) { Frequency = 440, Gain = 0.4 }.Take(TimeSpan.FromSeconds(1)));
+        return (tone, Path.Combine(folder, "speaker.wav"));
+    }
+
+    /// <summary>The speaker stand-in flushes as it plays, so its file can be read while it still writes.</summary>
+    static float Peak(string wav)
+    {
+        using var reader = new WaveFileReader(new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var played = new float[reader.SampleCount * reader.WaveFormat.Channels];
+        reader.ToSampleProvider().Read(played);
+        return played.Max(MathF.Abs);
+    }
+
     sealed class Engine
     {
         readonly Process _process;
@@ -73,35 +92,28 @@ public sealed class EngineTests
     public async Task OneEngineTalksAndTheOtherHearsIt()
     {
         using var server = new StandInVoiceServer(VoiceClientTests.Config, 0);
-        string folder = Directory.CreateTempSubdirectory().FullName, tone = Path.Combine(folder, "tone.wav"), speaker = Path.Combine(folder, "speaker.wav");
-        WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(16000, 1) { Frequency = 440, Gain = 0.4 }.Take(TimeSpan.FromSeconds(1)));
+        var (tone, speaker) = Wavs();
         var alice = new Engine(("ZENLATEC_MICROPHONE", tone));
         var bob = new Engine(("ZENLATEC_SPEAKER", speaker));
-        var connect = $"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"%\"}}";
 
-        Assert.Equal("Connect first.", (await bob.Send("{\"kind\":\"state\"}")).GetProperty("error").GetString());
-        Assert.False((await bob.Send("{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:1\",\"ticket\":\"bob-ticket\"}")).GetProperty("ok").GetBoolean());
-        var joined = await bob.Send(connect.Replace("%", "bob-ticket"));
-        Assert.Equal(VoiceClientTests.Ops.ToString(), joined.GetProperty("result").GetProperty("transmitNet").GetString());
-        Assert.True((await alice.Send(connect.Replace("%", "alice-ticket"))).GetProperty("ok").GetBoolean());
+        Assert.Equal("Connect first.", await bob.Refused("{\"kind\":\"state\"}"));
+        await bob.Refused("{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:1\",\"ticket\":\"bob-ticket\"}");
+        Assert.Equal(VoiceClientTests.Ops.ToString(), (await bob.Ok(Connect(server, "bob-ticket"))).GetProperty("transmitNet").GetString());
+        await alice.Ok(Connect(server, "alice-ticket"));
 
         var alicesProfile = VoiceClientTests.Config.Participants[0].ProfileId.ToString();
         var heard = bob.Next(line => line.TryGetProperty("event", out var kind) && kind.GetString() == "receiving" && line.GetProperty("profileId").GetString() == alicesProfile);
         // The app repeats ptt while the button is held.
         for (int i = 0; i < 300 && !heard.IsCompleted; i++)
         {
-            Assert.True((await alice.Send("{\"kind\":\"ptt\",\"enabled\":true}")).GetProperty("ok").GetBoolean());
+            await alice.Ok("{\"kind\":\"ptt\",\"enabled\":true}");
             await Task.Delay(50);
         }
         await heard;
         await Task.Delay(500);
         var exits = await Task.WhenAll(alice.CloseAsync(), bob.CloseAsync());
         Assert.Equal([0, 0], exits);
-
-        using var reader = new WaveFileReader(speaker);
-        var played = new float[reader.SampleCount * reader.WaveFormat.Channels];
-        reader.ToSampleProvider().Read(played);
-        Assert.True(played.Max(MathF.Abs) > 0.1f);
+        Assert.True(Peak(speaker) > 0.1f);
     }
 
     [Fact]
@@ -112,7 +124,7 @@ public sealed class EngineTests
         string ops = VoiceClientTests.Ops.ToString(), intercom = "a1000000-0000-0000-0000-000000000002", keyed = VoiceClientTests.Keyed.ToString();
         var bob = VoiceClientTests.Config.Participants[1];
         Task<JsonElement> State() => engine.Ok("{\"kind\":\"state\"}");
-        await engine.Ok($"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"alice-ticket\"}}");
+        await engine.Ok(Connect(server, "alice-ticket"));
 
         Assert.Equal(["input", "output"], (await engine.Ok("{\"kind\":\"devices\"}")).EnumerateArray().Select(d => d.GetProperty("direction").GetString()).Order());
         await engine.Ok("{\"kind\":\"configure\",\"settings\":{\"inputVolumePercent\":40}}");
@@ -168,8 +180,7 @@ public sealed class EngineTests
     public async Task LocalCheckPlaysARecordedClipOnlyWhileDisconnected()
     {
         using var server = new StandInVoiceServer(VoiceClientTests.Config, 0);
-        string folder = Directory.CreateTempSubdirectory().FullName, tone = Path.Combine(folder, "tone.wav"), speaker = Path.Combine(folder, "speaker.wav");
-        WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(48000, 1) { Frequency = 440, Gain = 0.4 }.Take(TimeSpan.FromSeconds(1)));
+        var (tone, speaker) = Wavs();
         var engine = new Engine(("ZENLATEC_MICROPHONE", tone), ("ZENLATEC_SPEAKER", speaker));
         const string play = "{\"kind\":\"local-check\",\"action\":\"play\",\"dry\":true}";
 
@@ -177,17 +188,11 @@ public sealed class EngineTests
         Assert.True((await engine.Ok("{\"kind\":\"local-check\",\"action\":\"record\"}")).GetSingle() > 0);
         Assert.InRange((await engine.Ok(play)).GetInt32(), 3500, 4000);
         await Task.Delay(1000);
-        // The speaker stand-in flushes as it plays, so its file can be read while it still writes.
-        using (var reader = new WaveFileReader(new FileStream(speaker, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-        {
-            var played = new float[reader.SampleCount * reader.WaveFormat.Channels];
-            reader.ToSampleProvider().Read(played);
-            Assert.True(played.Max(MathF.Abs) > 0.1f);
-        }
+        Assert.True(Peak(speaker) > 0.1f);
         await engine.Ok("{\"kind\":\"local-check\",\"action\":\"clear\"}");
         Assert.Equal("No local clip is loaded.", await engine.Refused(play));
 
-        await engine.Ok($"{{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:{server.Port}\",\"ticket\":\"alice-ticket\"}}");
+        await engine.Ok(Connect(server, "alice-ticket"));
         await engine.Refused("{\"kind\":\"local-check\",\"action\":\"sample\"}");
         await engine.Ok("{\"kind\":\"power-off\"}");
         Assert.Equal("Connect first.", await engine.Refused("{\"kind\":\"state\"}"));

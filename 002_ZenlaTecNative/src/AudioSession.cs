@@ -509,9 +509,9 @@ public sealed class AudioSession : IAsyncDisposable
 
     private bool CaptureWanted()
     {
+        // Muting and deafening leave the microphone open: nothing reopens it when they end.
         lock (_stateSync)
-            return !_muted && !_deafened
-                && _client.State.Nets.Any(n => n.CanTransmit);
+            return _client.State.Nets.Any(n => n.CanTransmit);
     }
 
     private async Task HealthAsync()
@@ -639,7 +639,7 @@ public sealed class AudioSession : IAsyncDisposable
             _capture.DataAvailable -= Capture;
             _capture.StopRecording();
             _capture.Dispose();
-            _capture = null;
+            lock (_captureSync) _capture = null;
         }
         _output?.Stop();
         _output?.Dispose();

@@ -100,6 +100,12 @@ public sealed class EngineTests
         await bob.Refused("{\"kind\":\"connect\",\"endpoint\":\"127.0.0.1:1\",\"ticket\":\"bob-ticket\"}");
         Assert.Equal(VoiceClientTests.Ops.ToString(), (await bob.Ok(Connect(server, "bob-ticket"))).GetProperty("transmitNet").GetString());
         await alice.Ok(Connect(server, "alice-ticket"));
+        // Devices restarted while muted: the microphone must still open once Alice unmutes.
+        await alice.Ok("{\"kind\":\"mute\",\"enabled\":true}");
+        await alice.Ok("{\"kind\":\"configure\",\"settings\":{\"inputDevice\":\"stand-in-microphone\"}}");
+        await alice.Ok("{\"kind\":\"mute\",\"enabled\":false}");
+        // The talk gate opens only once it has seen the button up after unmuting.
+        await Task.Delay(300);
 
         var alicesProfile = VoiceClientTests.Config.Participants[0].ProfileId.ToString();
         var heard = bob.Next(line => line.TryGetProperty("event", out var kind) && kind.GetString() == "receiving" && line.GetProperty("profileId").GetString() == alicesProfile);

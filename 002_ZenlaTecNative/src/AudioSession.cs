@@ -639,7 +639,6 @@ public sealed class AudioSession : IAsyncDisposable
             _capture.DataAvailable -= Capture;
             _capture.StopRecording();
             _capture.Dispose();
-            lock (_captureSync) _capture = null;
         }
         _output?.Stop();
         _output?.Dispose();
@@ -652,6 +651,7 @@ public sealed class AudioSession : IAsyncDisposable
         // the full pipeline or none of it, never half of it.
         lock (_captureSync)
         {
+            _capture = null;
             _inputBuffer = null;
             _resampler = null;
             _pcmCount = 0;

@@ -35,7 +35,7 @@ public sealed class RadioProcessor
         // ms); with no old chain it switches at once.
         if (_profile != profile)
         {
-            _previous = _current == null ? null : _current;
+            _previous = _current;
             _current = new(profile);
             _profile = profile;
             _fade = _previous == null ? CrossFade : 0;
@@ -151,7 +151,7 @@ public sealed class RadioProcessor
             sample = (MathF.Tanh(_voice.Drive * (sample + _voice.Bias)) - _biasOffset) * _driveNorm * 0.7f;
             // Second pass through the same low-pass coefficients with separate state, smoothing
             // the harmonics saturation added.
-            sample = _low1.Process2(sample);
+            sample = _low1.ProcessSecondPass(sample);
             if (_echo != null)
             {
                 sample = _distant.Process(sample);
@@ -197,6 +197,6 @@ public sealed class RadioProcessor
         /// Near-zero state is flushed to avoid denormal slowdowns during silence.
         /// </summary>
         public float Process(float x) { float y = _b0 * x + _z1; _z1 = _b1 * x - _a1 * y + _z2; _z2 = _b2 * x - _a2 * y; if (MathF.Abs(_z1) < 1e-20f) _z1 = 0; if (MathF.Abs(_z2) < 1e-20f) _z2 = 0; return y; }
-        public float Process2(float x) { float y = _b0 * x + _y1; _y1 = _b1 * x - _a1 * y + _y2; _y2 = _b2 * x - _a2 * y; if (MathF.Abs(_y1) < 1e-20f) _y1 = 0; if (MathF.Abs(_y2) < 1e-20f) _y2 = 0; return y; }
+        public float ProcessSecondPass(float x) { float y = _b0 * x + _y1; _y1 = _b1 * x - _a1 * y + _y2; _y2 = _b2 * x - _a2 * y; if (MathF.Abs(_y1) < 1e-20f) _y1 = 0; if (MathF.Abs(_y2) < 1e-20f) _y2 = 0; return y; }
     }
 }

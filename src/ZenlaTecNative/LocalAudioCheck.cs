@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -81,7 +82,7 @@ public sealed class LocalAudioCheck : IDisposable
         stream.ReadExactly(bytes);
         var pcm = new float[bytes.Length / 2];
         // Little-endian 16-bit to float; 32767 maps to about 0.99997 and -32768 to exactly -1.
-        for (int i = 0; i < pcm.Length; i++) pcm[i] = System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 2, 2)) / 32768f;
+        for (int i = 0; i < pcm.Length; i++) pcm[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 2, 2)) / 32768f;
         return pcm;
     }
 
@@ -100,7 +101,7 @@ public sealed class LocalAudioCheck : IDisposable
 
     public int Play(AudioSettings settings, bool dry)
     {
-        var processing = settings.Processing ?? new RadioProcessing(true, "auto", 0.65f, 0, 0);
+        var processing = settings.Processing ?? new RadioProcessing();
         processing.Validate();
         lock (_sync)
         {
@@ -152,8 +153,8 @@ public sealed class LocalAudioCheck : IDisposable
         float[] output = clip.Select(sample => dry ? (float.IsFinite(sample) ? Math.Clamp(sample, -1, 1) : 0) : processor.Process(sample, settings, false)).ToArray();
         const double RmsTarget = 0.12;
         const double PeakTarget = 0.85;
-        // Without leveling the fixed 0.85 still applies before the clamp below.
-        double gain = 0.85;
+        // Without leveling PeakTarget still applies before the clamp below.
+        double gain = PeakTarget;
         if (normalize)
         {
             double rms = output.Length == 0 ? 0 : Math.Sqrt(output.Sum(sample => (double)sample * sample) / output.Length);
@@ -197,7 +198,6 @@ public sealed class LocalAudioCheck : IDisposable
 
     private sealed class ClipProvider(float[] samples) : ISampleProvider
     {
-        private readonly float[] _samples = samples;
         private int _at;
         public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(16000, 2);
         public int Read(float[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
@@ -205,8 +205,8 @@ public sealed class LocalAudioCheck : IDisposable
         {
             // Each mono sample is written to both stereo channels, so the count is in frames and
             // the return value is in floats.
-            int frames = Math.Min(buffer.Length / 2, _samples.Length - _at);
-            for (int i = 0; i < frames; i++) buffer[i * 2] = buffer[i * 2 + 1] = _samples[_at++];
+            int frames = Math.Min(buffer.Length / 2, samples.Length - _at);
+            for (int i = 0; i < frames; i++) buffer[i * 2] = buffer[i * 2 + 1] = samples[_at++];
             return frames * 2;
         }
     }

@@ -34,9 +34,9 @@ public static class RadioControls
     }
     public static void Validate(AudioSettings settings)
     {
-        (settings.Binding ?? new(32, true, true, false, null, null, null, null, null, null)).Validate();
-        (settings.Processing ?? new RadioProcessing(true, "auto", 0.65f, 0f, 0f)).Validate();
-        (settings.Cues ?? new RadioCueSettings(true, true, "relay", 0.35f)).Validate();
+        (settings.Binding ?? new()).Validate();
+        (settings.Processing ?? new RadioProcessing()).Validate();
+        (settings.Cues ?? new RadioCueSettings()).Validate();
         RadioControl[] controls = settings.Controls ?? [];
         if (settings.InputDevice?.Length > 1024 || settings.OutputDevice?.Length > 1024) throw new ArgumentException("Choose a valid audio device.");
         if (settings.InputVolumePercent is < 0 or > 400) throw new ArgumentException("Choose an input volume between 0% and 400%.");
@@ -45,7 +45,7 @@ public static class RadioControls
         foreach (RadioControl control in controls) { if (control is null) throw new ArgumentException("Choose a valid radio control."); control.Validate(); }
         for (int index = 0; index < controls.Length; index++)
         {
-            if (settings.PrimaryPttEnabled && Conflicts(settings.Binding ?? new(32, true, true, false, null, null, null, null, null, null), controls[index].Binding, true)) throw new ArgumentException("A radio binding conflicts with push-to-talk.");
+            if (settings.PrimaryPttEnabled && Conflicts(settings.Binding ?? new(), controls[index].Binding, true)) throw new ArgumentException("A radio binding conflicts with push-to-talk.");
             // Each pair is compared once, against earlier controls only.
             for (int other = 0; other < index; other++) if (Conflicts(controls[index].Binding, controls[other].Binding, controls[index].IsPtt || controls[other].IsPtt)) throw new ArgumentException("Two radio actions use the same input.");
         }

@@ -17,7 +17,7 @@ public sealed class RadioMixer : ISampleProvider
     private readonly Dictionary<Guid, NetAudio> _settings = [];
     private readonly Dictionary<Guid, bool> _intercom = [];
     private float _limiter = 1f;
-    private RadioProcessing _processing = new(true, "auto", 0.65f, 0f, 0f);
+    private RadioProcessing _processing = new();
     private RadioCueSettings _cues = new();
     private readonly List<(Guid Net, bool Transmit, RadioCue Cue)> _playingCues = [];
     public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(16000, 2);

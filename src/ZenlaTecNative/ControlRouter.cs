@@ -4,11 +4,11 @@ using System.Linq;
 
 namespace ZenlaTec.Native;
 
-public sealed record ControlDecision(bool Pressed, System.Guid? NetId, bool ResetGate, bool ToggleMute, bool ToggleDeafen);
+public sealed record ControlDecision(bool Pressed, Guid? NetId, bool ResetGate, bool ToggleMute, bool ToggleDeafen);
 
 public sealed class ControlRouter
 {
-    readonly System.Collections.Generic.Dictionary<System.Guid, bool> _held = new();
+    readonly Dictionary<Guid, bool> _held = new();
     long _lastPoll;
     bool _primaryNeedsRelease = true;
     public bool Conflicted { get; private set; }
@@ -21,9 +21,9 @@ public sealed class ControlRouter
         _primaryNeedsRelease = true;
     }
 
-    public ControlDecision Update(AudioSettings settings, ZenlaTec.Core.NetGrant[] nets, System.Guid? current,
-        bool transmitting, bool manual, bool blocked, long now, System.Func<InputBinding, bool, bool> read,
-        System.Func<InputBinding, bool>? available = null)
+    public ControlDecision Update(AudioSettings settings, ZenlaTec.Core.NetGrant[] nets, Guid? current,
+        bool transmitting, bool manual, bool blocked, long now, Func<InputBinding, bool, bool> read,
+        Func<InputBinding, bool>? available = null)
     {
         // A gap over 250 between polls, or a blocked poll, forgets held state so keys still down
         // afterwards count as already held and need a release before acting.
@@ -36,7 +36,7 @@ public sealed class ControlRouter
         _lastPoll = now;
         bool mute = false, deafen = false, changed = false;
         var scoped = nets.Where(n => n.CanTransmit && n.Scope != "emergency").Select(n => n.Id).ToArray();
-        var pressedPtt = new System.Collections.Generic.List<System.Guid>();
+        var pressedPtt = new List<Guid>();
         int pttCount = 0;
         foreach (var control in settings.Controls ?? Array.Empty<RadioControl>())
         {
@@ -61,7 +61,7 @@ public sealed class ControlRouter
             else if (control.Action == "deafen") deafen = !deafen;
             else if (scoped.Length != 0)
             {
-                int index = Array.IndexOf(scoped, current ?? System.Guid.Empty);
+                int index = Array.IndexOf(scoped, current ?? Guid.Empty);
                 current = control.Action == "select-net"
                     ? control.NetId
                     : scoped[(index + (control.Action == "previous-net" ? scoped.Length - 1 : 1) + scoped.Length) % scoped.Length];

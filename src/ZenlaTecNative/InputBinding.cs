@@ -5,21 +5,21 @@ namespace ZenlaTec.Native;
 
 public sealed record InputBinding(
     int VirtualKey = 32, bool Control = true, bool Alt = true, bool Shift = false,
-    int? Joystick = null, int? Button = null, System.Guid? DeviceId = null, int? Hat = null, int? Direction = null, string? DeviceName = null)
+    int? Joystick = null, int? Button = null, Guid? DeviceId = null, int? Hat = null, int? Direction = null, string? DeviceName = null)
 {
     public void Validate()
     {
         // Device names are limited to 120 characters with no control characters.
         if (DeviceName?.Length > 120 || DeviceName?.Any(char.IsControl) == true)
-            throw new System.ArgumentException("Choose a valid controller.");
+            throw new ArgumentException("Choose a valid controller.");
         if (DeviceId is { } id)
         {
             // Controller bindings need exactly one of Button (1 to 128) or Hat (0 to 3) with
             // Direction (0 to 7), and no Joystick index.
-            bool invalid = id == System.Guid.Empty || Joystick is not null || (Button is null) == (Hat is null) ||
+            bool invalid = id == Guid.Empty || Joystick is not null || (Button is null) == (Hat is null) ||
                 (Button is not null && Button is < 1 or > 128) || (Hat is not null && Hat is < 0 or > 3) ||
                 (Direction is not null && Direction is < 0 or > 7) || (Hat is null) != (Direction is null);
-            if (invalid) throw new System.ArgumentException("Choose a controller button or hat direction.");
+            if (invalid) throw new ArgumentException("Choose a controller button or hat direction.");
             return;
         }
         // Without a device id, Joystick (0 to 15) and Button (1 to 32) come as a pair, and a
@@ -27,9 +27,9 @@ public sealed record InputBinding(
         bool deviceInvalid = Hat is not null || Direction is not null || VirtualKey is < 0 or > 254 || Joystick is not null and (< 0 or > 15) ||
             Button is not null and (< 1 or > 32) || (Joystick is null) != (Button is null) ||
             (Joystick is null && VirtualKey == 0);
-        if (deviceInvalid) throw new System.ArgumentException("Choose a keyboard, mouse or controller button.");
+        if (deviceInvalid) throw new ArgumentException("Choose a keyboard, mouse or controller button.");
         if (Joystick is null && VirtualKey is 73 or 79 && Control && Alt)
-            throw new System.ArgumentException("Ctrl + Alt + I and Ctrl + Alt + O are reserved for overlays.");
+            throw new ArgumentException("Ctrl + Alt + I and Ctrl + Alt + O are reserved for overlays.");
     }
 
     /// <summary>
@@ -64,8 +64,7 @@ public sealed record InputBinding(
             return joyGetPosEx((uint)j, ref info) == 0;
         }
         // Keyboard bindings count as available only while some window has foreground.
-        var window = GetForegroundWindow();
-        return window != System.IntPtr.Zero;
+        return GetForegroundWindow() != IntPtr.Zero;
     }
 
     public static bool Matches(bool[] buttons, int[] hats, int? button, int? hat, int? direction)
@@ -83,7 +82,7 @@ public sealed record InputBinding(
     static extern short GetAsyncKeyState(int key);
     [DllImport("user32.dll")]
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    static extern System.IntPtr GetForegroundWindow();
+    static extern IntPtr GetForegroundWindow();
 
     [DllImport("winmm.dll")]
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]

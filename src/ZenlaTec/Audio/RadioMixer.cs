@@ -290,7 +290,7 @@ public sealed class RadioMixer : ISampleProvider
                     _samples.Enqueue(v);
                     LastPeak = Math.Max(LastPeak, Math.Abs(v));
                 }
-                while (_samples.Count > 1600) _samples.Dequeue();
+                Trim(1600);
                 _sequenceSet = true;
                 _lastSequence = frame.Sequence;
                 LastPacket = now;

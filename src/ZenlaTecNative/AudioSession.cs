@@ -696,8 +696,8 @@ public sealed class AudioSession : IAsyncDisposable
             if (playOff && _output is not null && _healthy)
             {
                 _mixer.PowerCue(false);
-                // Gives the 180 ms power-off cue, and the output latency, time to play before StopDevices
-                // tears the output down.
+                // Gives the 180 ms power-off cue, and the output latency, time to play before
+                // StopDevices tears the output down.
                 await Task.Delay(260);
             }
         }
